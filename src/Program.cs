@@ -75,13 +75,13 @@ namespace WindowsNativeUtils
         // For example, extension "abc" gives Software\Classes\.abc\OpenWithProgids.
         var extensionPath = @"Software\Classes\." + fileExtension + @"\OpenWithProgids";
 
-        // SetValue creates any missing keys along the path, and a null name writes the key's
+        // SetValue creates any missing keys along the path, and an empty name writes the key's
         // default value.
-        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{defaultIconPath0}", null, defaultIconPath, Microsoft.Win32.RegistryValueKind.String);
+        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{defaultIconPath0}", "", defaultIconPath, Microsoft.Win32.RegistryValueKind.String);
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{openCommandPath}", "FriendlyAppName", appName, Microsoft.Win32.RegistryValueKind.String);
         // The executable path and %1 are quoted so that paths containing spaces reach the program
         // as single arguments. The shell replaces %1 with the path of the file being opened.
-        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{commandPath}", null, $"\"{executablePath}\" \"%1\"", Microsoft.Win32.RegistryValueKind.String);
+        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{commandPath}", "", $"\"{executablePath}\" \"%1\"", Microsoft.Win32.RegistryValueKind.String);
         // A value named after the app, with empty data, adds the app to the "Open with" list for
         // the extension without making it the default handler.
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{extensionPath}", appName, "", Microsoft.Win32.RegistryValueKind.String);
@@ -133,11 +133,11 @@ namespace WindowsNativeUtils
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{applicationRegPath}", "ApplicationDescription", appDescription, Microsoft.Win32.RegistryValueKind.String);
         // The data is the Capabilities path under HKEY_CURRENT_USER, without the hive prefix.
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\Software\\RegisteredApplications", appName, applicationRegPath, Microsoft.Win32.RegistryValueKind.String);
-        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{defaultIconPath0}", null, defaultIconPath, Microsoft.Win32.RegistryValueKind.String);
+        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{defaultIconPath0}", "", defaultIconPath, Microsoft.Win32.RegistryValueKind.String);
         // The default value of shell names the verb used on double-click, and it must match the
         // Open subkey below.
-        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{shellPath}", null, "Open", Microsoft.Win32.RegistryValueKind.String);
-        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{commandPath}", null, $"\"{executablePath}\" \"%1\"", Microsoft.Win32.RegistryValueKind.String);
+        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{shellPath}", "", "Open", Microsoft.Win32.RegistryValueKind.String);
+        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{commandPath}", "", $"\"{executablePath}\" \"%1\"", Microsoft.Win32.RegistryValueKind.String);
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{extensionPath}", appName, "", Microsoft.Win32.RegistryValueKind.String);
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{fileAssociationPath}", $".{fileExtension}", appName, Microsoft.Win32.RegistryValueKind.String);
       }
