@@ -20,7 +20,10 @@ namespace WindowsNativeUtils
     /// uninstall repeatable.
     /// </summary>
     static void DeleteRegistryKey(Microsoft.Win32.RegistryKey key, string subKey) {
-      if (key.OpenSubKey(subKey) != null) {
+      Microsoft.Win32.RegistryKey openKey = key.OpenSubKey(subKey);
+      if (openKey != null) {
+        // The handle only tells that the key exists, so it is closed before the tree is deleted.
+        openKey.Close();
         key.DeleteSubKeyTree(subKey);
       }
     }
@@ -29,6 +32,8 @@ namespace WindowsNativeUtils
       if (openKey != null) {
         // Passing false stops DeleteValue from throwing when the value is already gone.
         openKey.DeleteValue(value, false);
+        // Without this the handle stays open until the process exits.
+        openKey.Close();
       }
     }
     static RegistryOptions LoadRegistryOptions(string filePath) {
