@@ -74,7 +74,7 @@ namespace WindowsNativeUtils
         var fileExtension = registryOptions.fileExtension;
 
         var appNamePath = @"Software\Classes\" + appName;
-        var defaultIconPath0 = appNamePath + @"\DefaultIcon";
+        var defaultIconKeyPath = appNamePath + @"\DefaultIcon";
         var openCommandPath = appNamePath + @"\shell" + @"\open";
         var commandPath = openCommandPath + @"\command";
         // For example, extension "abc" gives Software\Classes\.abc\OpenWithProgids.
@@ -82,7 +82,7 @@ namespace WindowsNativeUtils
 
         // SetValue creates any missing keys along the path, and an empty name writes the key's
         // default value.
-        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{defaultIconPath0}", "", defaultIconPath, Microsoft.Win32.RegistryValueKind.String);
+        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{defaultIconKeyPath}", "", defaultIconPath, Microsoft.Win32.RegistryValueKind.String);
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{openCommandPath}", "FriendlyAppName", appName, Microsoft.Win32.RegistryValueKind.String);
         // The executable path and %1 are quoted so that paths containing spaces reach the program
         // as single arguments. The shell replaces %1 with the path of the file being opened.
@@ -126,7 +126,7 @@ namespace WindowsNativeUtils
 
         var applicationRegPath = @"Software\" + appName + @"\Capabilities";
         var fileAssociationPath = @"Software\" + appName + @"\Capabilities\FileAssociations";
-        var defaultIconPath0 = @"Software\Classes\" + appName + @"\DefaultIcon";
+        var defaultIconKeyPath = @"Software\Classes\" + appName + @"\DefaultIcon";
         var shellPath = @"Software\Classes\" + appName + @"\shell";
         var openCommandPath = shellPath + @"\Open";
         var commandPath = openCommandPath + @"\command";
@@ -138,7 +138,7 @@ namespace WindowsNativeUtils
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{applicationRegPath}", "ApplicationDescription", appDescription, Microsoft.Win32.RegistryValueKind.String);
         // The data is the Capabilities path under HKEY_CURRENT_USER, without the hive prefix.
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\Software\\RegisteredApplications", appName, applicationRegPath, Microsoft.Win32.RegistryValueKind.String);
-        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{defaultIconPath0}", "", defaultIconPath, Microsoft.Win32.RegistryValueKind.String);
+        Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{defaultIconKeyPath}", "", defaultIconPath, Microsoft.Win32.RegistryValueKind.String);
         // The default value of shell names the verb used on double-click, and it must match the
         // Open subkey below.
         Microsoft.Win32.Registry.SetValue($"HKEY_CURRENT_USER\\{shellPath}", "", "Open", Microsoft.Win32.RegistryValueKind.String);
