@@ -68,7 +68,6 @@ namespace WindowsNativeUtils
 
         var registryOptions = LoadRegistryOptions(filePath);
         var appName = registryOptions.appName;
-        var appDescription = registryOptions.appDescription;
         var defaultIconPath = registryOptions.defaultIconPath;
         var executablePath = registryOptions.executablePath;
         var fileExtension = registryOptions.fileExtension;
