@@ -170,7 +170,7 @@ namespace WindowsNativeUtils
 
       if (method == "get-os-bit") {
         // This reports the bitness of the operating system, not of this process.
-        Console.WriteLine($"{(Environment.Is64BitOperatingSystem ? "x64" : "x86")}");
+        Console.WriteLine(Environment.Is64BitOperatingSystem ? "x64" : "x86");
       }
     }
   }
